@@ -71,7 +71,7 @@ namespace SageESS200c.Tests
             Assert.Equal("ID-2", services.GetInstallationID());
             Assert.Equal("App2", services.GetNameApp());
             Assert.Equal("sa", services.GetUserID());
-            var password = services.GetPasswprd();
+            var password = services.GetPassword();
             Assert.True(password.IsReadOnly());
             Assert.Equal("p;w", new NetworkCredential("", password).Password);
         }

@@ -98,7 +98,7 @@ namespace Sage.ES.S200c.Common
         /// <summary>
         /// Read-only, as SqlCredential requires.
         /// </summary>
-        public SecureString GetPasswprd()
+        public SecureString GetPassword()
         {
             var password = new SecureString();
             foreach (char c in Login()[1])

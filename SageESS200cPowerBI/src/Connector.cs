@@ -291,7 +291,7 @@ namespace Sage.ES.S200c.PowerBI
         /// <summary>
         /// Stores the given value, encoded, under the ClientId setting.
         /// </summary>
-        public void SetClientID(string tenantID)
+        public void SetClientID(string clientID)
         {
             try
             {
@@ -300,7 +300,7 @@ namespace Sage.ES.S200c.PowerBI
                 {
                     db.Open();
                     var sage = new Sage.ES.S200c.Common.Services();
-                    SetConfigValue(db, "ClientId", sage.SetValue(tenantID));
+                    SetConfigValue(db, "ClientId", sage.SetValue(clientID));
                 }
             }
             catch (Exception ex)
@@ -470,7 +470,7 @@ namespace Sage.ES.S200c.PowerBI
 
                 _connectionString = sage.GetConnectionString2();
 
-                _userPWD = sage.GetPasswprd();
+                _userPWD = sage.GetPassword();
                 _userID = sage.GetUserID();
                 _cred = new SqlCredential(_userID, _userPWD);
             }
@@ -567,8 +567,8 @@ namespace Sage.ES.S200c.PowerBI
             {
                 db.Open();
                 // Both flags are false when their setting row is missing.
-                bool byUser = IsCongifProperty(db, "SecurityByUser");
-                bool reverse = IsCongifProperty(db, "ReverseSecurity");
+                bool byUser = IsConfigProperty(db, "SecurityByUser");
+                bool reverse = IsConfigProperty(db, "ReverseSecurity");
                                            
                 foreach (var user in users)
                 {
@@ -597,7 +597,7 @@ namespace Sage.ES.S200c.PowerBI
         /// <summary>
         /// True only when the stored value is exactly "1".
         /// </summary>
-        private bool IsCongifProperty(SqlConnection db, string property)
+        private bool IsConfigProperty(SqlConnection db, string property)
         {
             bool result = false;
 
