@@ -64,7 +64,6 @@ namespace Sage.ES.S200c.PowerBI
                     int id, lastID = -1;
                     User user = null;
 
-                    var sage = new Sage.ES.S200c.Common.Services();
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -528,7 +527,7 @@ namespace Sage.ES.S200c.PowerBI
             if (rowsAffected == 0)
             {
                 cmd.CommandText = @"INSERT INTO lsysIni (sysGrupo, sysUsuario, sysFicheroIni, sysSeccion, sysItem, sysContenidoIni) VALUES (0,0, 'Cuestionario', 'PowerBI' , @property, @value)";
-                rowsAffected = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
         private List<PowerIDLicense> GetLicenseTypes()
